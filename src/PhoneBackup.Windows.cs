@@ -1,0 +1,200 @@
+using System.Buffers;
+using System.Buffers.Binary;
+using System.Collections.Concurrent;
+using System.Data;
+using System.IO.Compression;
+using System.Net;
+using System.Net.Http;
+using System.Net.NetworkInformation;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Runtime.InteropServices;
+using System.Runtime.Versioning;
+using System.Runtime.CompilerServices;
+using System.Security;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using System.Threading.Channels;
+using System.Resources;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Interop;
+using Makaretu.Dns;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http.Features;
+using Microsoft.AspNetCore.Http.Timeouts;
+using Microsoft.AspNetCore.Server.Kestrel.Core;
+using Microsoft.AspNetCore.Server.Kestrel.Https;
+using Microsoft.Win32;
+using Microsoft.Data.Sqlite;
+using QRCoder;
+using System.Windows.Forms;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.Infrastructure;
+using Microsoft.AspNetCore.Routing;
+
+namespace PhoneBackup.Windows;
+
+public sealed record BackupFile(
+    string Id, string SessionId, string DeviceId, string AssetId, string SourceFileName,
+    string DestinationPath, long FileSize, DateTimeOffset CreatedAt, DateTimeOffset? ModifiedAt,
+    string? Checksum, string Status, string? FailureReason, int ChunkSize, string? PartialPath, string? MediaType);
+
+internal static class NativeMethods {
+    internal const uint EsContinuous = 0x80000000; internal const uint EsSystemRequired = 0x00000001;
+    [DllImport("kernel32.dll")] internal static extern bool AttachConsole(int processId);
+    [DllImport("kernel32.dll")] internal static extern uint SetThreadExecutionState(uint flags);
+    [DllImport("user32.dll")] internal static extern bool DestroyIcon(nint handle);
+    /// <summary>
+    /// Passing EsContinuous alone clears the system-required request and allows sleep again.
+    /// </summary>
+    internal static void PreventSleep(bool prevent) => SetThreadExecutionState(prevent ? EsContinuous | EsSystemRequired : EsContinuous);
+}
+
+public sealed class ServerIdentity {
+    public required X509Certificate2 Certificate { get; init; }
+    public required X509Certificate2 CertificateAuthority { get; init; }
+    public required string Fingerprint { get; init; }
+    public required string CaFingerprint { get; init; }
+    public static ServerIdentity LoadOrCreate(string root, string name, IEnumerable<IPAddress> addresses, X509KeyStorageFlags serverKeyStorageFlags = X509KeyStorageFlags.UserKeySet) {
+        Directory.CreateDirectory(root);
+        var secret = ReadSecret(root);
+        var caPath = Path.Combine(root, "root-ca.pfx");
+        X509Certificate2 ca;
+        if (File.Exists(caPath)) {
+            ca = new X509Certificate2(caPath, secret, X509KeyStorageFlags.EphemeralKeySet);
+        } else {
+            using var rsa = RSA.Create(2048);
+            var request = new CertificateRequest("CN=Phone Backup Local CA (" + name + ")", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+            request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.KeyCertSign | X509KeyUsageFlags.CrlSign, true));
+            request.CertificateExtensions.Add(new X509SubjectKeyIdentifierExtension(request.PublicKey, false));
+            using var created = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddYears(10));
+            var caBytes = created.Export(X509ContentType.Pfx, secret);
+            File.WriteAllBytes(caPath, caBytes);
+            ca = new X509Certificate2(caBytes, secret, X509KeyStorageFlags.EphemeralKeySet);
+        }
+        var names = addresses.Append(IPAddress.Loopback).Distinct().OrderBy(a => a.ToString(), StringComparer.Ordinal).ToArray();
+        var sanSignature = string.Join(Environment.NewLine, names.Select(a => a.ToString()));
+        var serverPath = Path.Combine(root, "server.pfx");
+        var sanPath = Path.Combine(root, "server-san.txt");
+        X509Certificate2? server = null;
+        // A changed address set makes the signature differ, so a new certificate is issued.
+        if (File.Exists(serverPath) && File.Exists(sanPath) && File.ReadAllText(sanPath) == sanSignature) {
+            // The stored server certificate is reused only if it has its private key, was issued
+            // by this CA, is already valid, has more than 30 days left and spans at most 825 days.
+            // Otherwise it is reissued, and so is a file that fails to load with this secret.
+            try { var loaded = new X509Certificate2(serverPath, secret, serverKeyStorageFlags); if (loaded.HasPrivateKey && loaded.Issuer == ca.Subject && loaded.NotBefore.ToUniversalTime() <= DateTime.UtcNow && loaded.NotAfter.ToUniversalTime() > DateTime.UtcNow.AddDays(30) && loaded.NotAfter - loaded.NotBefore <= TimeSpan.FromDays(825)) server = loaded; else loaded.Dispose(); } catch (CryptographicException) { }
+        }
+        if (server is null) {
+            using var serverKey = RSA.Create(2048);
+            var request = new CertificateRequest("CN=" + name, serverKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            var san = new SubjectAlternativeNameBuilder();
+            san.AddDnsName("localhost");
+            if (!string.IsNullOrWhiteSpace(name) && name.Length <= 253 && Uri.CheckHostName(name) == UriHostNameType.Dns) san.AddDnsName(name);
+            foreach (var address in names) san.AddIpAddress(address);
+            request.CertificateExtensions.Add(san.Build(false));
+            request.CertificateExtensions.Add(new X509BasicConstraintsExtension(false, false, 0, true));
+            request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature | X509KeyUsageFlags.KeyEncipherment, true));
+            request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(new OidCollection { new("1.3.6.1.5.5.7.3.1") }, true));
+            request.CertificateExtensions.Add(new X509SubjectKeyIdentifierExtension(request.PublicKey, false));
+            var serial = RandomNumberGenerator.GetBytes(16);
+            // Server certificates last 365 days but never outlive the CA.
+            var serverUntil = DateTimeOffset.UtcNow.AddDays(365);
+            var caUntil = (DateTimeOffset)ca.NotAfter.ToUniversalTime();
+            if (serverUntil > caUntil) serverUntil = caUntil;
+            // Validity starts five minutes back to tolerate small clock differences.
+            using var issued = request.Create(ca, DateTimeOffset.UtcNow.AddMinutes(-5), serverUntil, serial);
+            // Create returns a certificate without the key, so the key is attached before
+            // exporting.
+            using (var exportable = issued.CopyWithPrivateKey(serverKey)) {
+                var bytes = exportable.Export(X509ContentType.Pfx, secret);
+                File.WriteAllBytes(serverPath, bytes);
+                server = new X509Certificate2(bytes, secret, serverKeyStorageFlags);
+            }
+            // The signature is written after the pfx. If writing stops between the two, the next
+            // start sees a mismatch and reissues.
+            File.WriteAllText(sanPath, sanSignature);
+        }
+        var publicCa = ca.Export(X509ContentType.Cert);
+        File.WriteAllBytes(Path.Combine(root, "root-ca.cer"), publicCa);
+        File.WriteAllText(Path.Combine(root, "root-ca.crt"), ca.ExportCertificatePem(), Encoding.ASCII);
+        return new ServerIdentity { Certificate = server, CertificateAuthority = ca, Fingerprint = Convert.ToHexString(SHA256.HashData(server.RawData)).ToLowerInvariant(), CaFingerprint = Convert.ToHexString(SHA256.HashData(ca.RawData)).ToLowerInvariant() };
+    }
+    private static string ReadSecret(string root) {
+        var path = Path.Combine(root, "key.dat");
+        // Both pfx files are protected with this secret. DPAPI ties it to the current Windows
+        // user, so another account cannot unprotect it.
+        if (File.Exists(path)) return Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(path), null, DataProtectionScope.CurrentUser));
+        var value = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32));
+        File.WriteAllBytes(path, ProtectedData.Protect(Encoding.UTF8.GetBytes(value), null, DataProtectionScope.CurrentUser));
+        return value;
+    }
+}
+
+public sealed class ApiAuth(RequestDelegate next, BackupStore store) {
+    public async Task InvokeAsync(HttpContext ctx) {
+        // Exemptions match the exact path value, so a variant such as a trailing slash still needs
+        // a token.
+        if (ctx.Request.Path.StartsWithSegments("/api/v1") && ctx.Request.Path.Value is not ("/api/v1/health" or "/api/v1/pair/request" or "/api/v1/pair/confirm")) {
+            var token = ctx.Request.Headers.Authorization.ToString();
+            // The scheme must be "Bearer " with that exact case. The token is the text after its 7
+            // characters.
+            if (!token.StartsWith("Bearer ", StringComparison.Ordinal) || !await store.TokenValidAsync(token[7..])) { await ApiErrors.WriteAsync(ctx, 401, "AUTH_FAILED"); return; }
+            ctx.Items["deviceId"] = await store.DeviceForTokenAsync(token[7..]);
+        }
+        await next(ctx);
+    }
+}
+
+public sealed class ApiErrors(RequestDelegate next) {
+    public async Task InvokeAsync(HttpContext ctx) {
+        // Cancellation from a client that has gone away writes nothing. Disk-full must be caught
+        // before the general IOException.
+        try { await next(ctx); }
+        catch (OperationCanceledException) when (ctx.RequestAborted.IsCancellationRequested) { }
+        catch (ApiException e) { await WriteAsync(ctx, e.Status, e.Code, e.Details); }
+        catch (IOException e) when (Api.IsDiskFull(e)) { await WriteAsync(ctx, 409, "DISK_FULL"); }
+        catch (IOException) { await WriteAsync(ctx, 503, "DEVICE_STORAGE_UNAVAILABLE"); }
+        catch (Exception) { await WriteAsync(ctx, 500, "INTERNAL_ERROR"); }
+    }
+    public static async Task WriteAsync(HttpContext ctx, int status, string code, object? details = null) {
+        // Once headers are sent the status can no longer change, so the error is dropped.
+        if (ctx.Response.HasStarted) return;
+        ctx.Response.StatusCode = status; ctx.Response.ContentType = "application/json; charset=utf-8";
+        // The message repeats the code. Retryable is true for every 5xx and for the three named
+        // codes.
+        await ctx.Response.WriteAsJsonAsync(new ErrorEnvelope(new ErrorBody(code, code, status >= 500 || code is "DISK_FULL" or "CHECKSUM_FAILED" or "CHUNK_UPLOAD_FAILED", details ?? new { })));
+    }
+}
+
+public sealed class ApiException(int status, string code, object? details = null) : Exception(code) { public int Status { get; } = status; public string Code { get; } = code; public object? Details { get; } = details; }
+
+public sealed class SingleInstance : IDisposable {
+    readonly Mutex _mutex; readonly EventWaitHandle _show;
+    public bool IsFirst { get; }
+    public SingleInstance(string dataDir) {
+        // The key is the first 16 hex characters of a hash of the lower-cased full data path. Each
+        // data folder allows one instance, and paths differing only in case share it.
+        var key = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(Path.GetFullPath(dataDir).ToLowerInvariant()))).Substring(0, 16);
+        _mutex = new Mutex(true, "Local\\PhoneBackup-" + key, out var first); IsFirst = first;
+        // Auto-reset means each Set releases one wait, so onShow runs once per signal.
+        _show = new EventWaitHandle(false, EventResetMode.AutoReset, "Local\\PhoneBackup-show-" + key);
+    }
+    public void SignalExisting() => _show.Set();
+    /// <summary>
+    /// onShow runs on this background thread, not the UI thread.
+    /// </summary>
+    public void ListenForShow(Action onShow) => new Thread(() => { while (_show.WaitOne()) onShow(); }) { IsBackground = true, Name = "single-instance" }.Start();
+    /// <summary>
+    /// ReleaseMutex throws ApplicationException when called from a thread that does not own the
+    /// mutex.
+    /// </summary>
+    public void Dispose() { if (IsFirst) try { _mutex.ReleaseMutex(); } catch (ApplicationException) { } _mutex.Dispose(); _show.Dispose(); }
+}
