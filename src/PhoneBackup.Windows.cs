@@ -198,3 +198,168 @@ public sealed class SingleInstance : IDisposable {
     /// </summary>
     public void Dispose() { if (IsFirst) try { _mutex.ReleaseMutex(); } catch (ApplicationException) { } _mutex.Dispose(); _show.Dispose(); }
 }
+
+public static class Program {
+    [STAThread]
+    public static void Main(string[] args) {
+        // A WinExe has no console of its own; started from a terminal, the server's log goes there.
+        NativeMethods.AttachConsole(-1);
+        var dataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PhoneBackup");
+        Directory.CreateDirectory(dataDir);
+        using var single = new SingleInstance(dataDir);
+        // A second launch only asks the running one to show its window.
+        if (!single.IsFirst) { single.SignalExisting(); return; }
+        var settingsPath = Path.Combine(dataDir, "settings.json");
+        var firstRun = !File.Exists(settingsPath);
+        var config = AppConfig.LoadAsync(settingsPath).GetAwaiter().GetResult();
+        var store = new BackupStore(Path.Combine(dataDir, "backup.db"));
+        store.InitializeAsync().GetAwaiter().GetResult();
+        var identity = ServerIdentity.LoadOrCreate(dataDir, config.DeviceName, LanNetwork.Addresses());
+        var server = CreateServer(config, store, identity);
+        server.StartAsync().GetAwaiter().GetResult();
+        using var discovery = StartDiscovery(config);
+        var app = new System.Windows.Application();
+        app.Run(new UI.MainWindow(store, config, settingsPath, firstRun, dataDir, identity, args.Contains("--minimized"), single));
+        // The window has really closed (tray "종료"): the phones lose this PC.
+        server.StopAsync().GetAwaiter().GetResult();
+    }
+
+    /// <summary>
+    /// The phones' server: HTTPS on config.Port with the certificate that the Android QR code pins,
+    /// and plain HTTP on Port+1 for the iPhone setup page only.
+    /// </summary>
+    public static WebApplication CreateServer(AppConfig config, BackupStore store, ServerIdentity identity) {
+        var builder = WebApplication.CreateBuilder(new WebApplicationOptions { ContentRootPath = AppContext.BaseDirectory });
+        builder.WebHost.ConfigureKestrel(k => {
+            // Chunks may be up to 32 MiB, above Kestrel's default body limit.
+            k.Limits.MaxRequestBodySize = 33554432;
+            k.ListenAnyIP(config.Port, l => l.UseHttps(identity.Certificate));
+            k.ListenAnyIP(config.Port + 1);
+        });
+        // The very config the settings page changes, so the API sees its changes at once.
+        builder.Services.AddSingleton(config).AddSingleton(store).AddSingleton<TransferEvents>().AddSingleton<FileVerifier>();
+        builder.Services.AddHostedService(sp => sp.GetRequiredService<FileVerifier>());
+        var app = builder.Build();
+        app.UseSetupPage(identity, config.Port);
+        app.UseMiddleware<ApiErrors>();
+        app.UseMiddleware<ApiAuth>();
+        app.UseWebUploader(Path.Combine(AppContext.BaseDirectory, "web"));
+        app.MapPhoneBackupApi();
+        return app;
+    }
+
+    /// <summary>
+    /// Answers the phones' mDNS search on the LAN (UDP 5353, the "Phone Backup (discovery)"
+    /// firewall rule), so the app finds this PC without its address.
+    /// </summary>
+    static ServiceDiscovery StartDiscovery(AppConfig config) {
+        var discovery = new ServiceDiscovery();
+        discovery.Advertise(new ServiceProfile(config.DeviceId, "_phonebackup._tcp", (ushort)config.Port));
+        return discovery;
+    }
+}
+
+/// <summary>
+/// Live progress for the phones' /events streams. Each open stream has its own bounded queue that
+/// drops its oldest events when full, so a slow reader never holds up an upload.
+/// </summary>
+public sealed class TransferEvents {
+    readonly ConcurrentDictionary<Channel<(string Name, object Data)>, byte> _readers = new();
+    /// <summary>
+    /// With no stream open the event is dropped.
+    /// </summary>
+    public void Publish(string name, object data) { foreach (var reader in _readers.Keys) reader.Writer.TryWrite((name, data)); }
+    public async IAsyncEnumerable<(string Name, object Data)> ReadAllAsync([EnumeratorCancellation] CancellationToken ct) {
+        var reader = Channel.CreateBounded<(string Name, object Data)>(new BoundedChannelOptions(256) { FullMode = BoundedChannelFullMode.DropOldest, SingleReader = true });
+        _readers.TryAdd(reader, 0);
+        try { await foreach (var e in reader.Reader.ReadAllAsync(ct)) yield return e; }
+        finally { _readers.TryRemove(reader, out _); }
+    }
+}
+
+/// <summary>
+/// Checks an uploaded file before it is moved into place: each chunk against the SHA-256 that
+/// PutChunk recorded, and the whole file against the expected checksum. Complete verifies small
+/// files inline; larger ones are queued here and verified in the background.
+/// </summary>
+public sealed class FileVerifier(BackupStore store, AppConfig config) : BackgroundService {
+    readonly Channel<string> _queue = Channel.CreateUnbounded<string>();
+    readonly ConcurrentDictionary<string, long> _verified = new();
+    public void Enqueue(string id) => _queue.Writer.TryWrite(id);
+    /// <summary>
+    /// Bytes hashed so far for a file being verified, 0 for any other.
+    /// </summary>
+    public long VerifiedBytes(string id) => _verified.TryGetValue(id, out var bytes) ? bytes : 0;
+    protected override async Task ExecuteAsync(CancellationToken stoppingToken) {
+        // Files that an earlier run left verifying are queued again, so none stays stuck.
+        foreach (var id in await store.VerifyingFileIdsAsync()) Enqueue(id);
+        await foreach (var id in _queue.Reader.ReadAllAsync(stoppingToken)) {
+            try { await VerifyAsync(id, stoppingToken); }
+            catch (Exception e) when (e is not OperationCanceledException) { System.Diagnostics.Trace.WriteLine($"Verification of {id} failed: {e}"); }
+        }
+    }
+    public async Task<(bool Ok, string? Reason)> VerifyAsync(string id, CancellationToken ct) {
+        var f = await store.GetFileAsync(id) ?? throw new ApiException(400, "CHUNK_UPLOAD_FAILED");
+        var recorded = await store.ChunkHashesAsync(id);
+        var bad = new List<int>();
+        using var whole = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
+        using var chunk = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
+        var buffer = ArrayPool<byte>.Shared.Rent(1 << 20);
+        try {
+            // One pass from start to end; each chunk of the upload's grid is hashed on its own too.
+            await using var fs = new FileStream(f.PartialPath!, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1, FileOptions.Asynchronous | FileOptions.SequentialScan);
+            for (var (index, done) = (0, 0L); done < f.FileSize; index++) {
+                var end = Math.Min(done + f.ChunkSize, f.FileSize);
+                while (done < end) {
+                    var n = await fs.ReadAsync(buffer.AsMemory(0, (int)Math.Min(buffer.Length, end - done)), ct);
+                    if (n == 0) throw new EndOfStreamException();
+                    whole.AppendData(buffer, 0, n); chunk.AppendData(buffer, 0, n);
+                    done += n; _verified[id] = done;
+                }
+                if (recorded.TryGetValue(index, out var sha) && sha != Convert.ToHexString(chunk.GetHashAndReset()).ToLowerInvariant()) bad.Add(index);
+                else chunk.GetHashAndReset();
+            }
+        } finally { ArrayPool<byte>.Shared.Return(buffer); _verified.TryRemove(id, out _); }
+        if (bad.Count > 0) {
+            // Chunks damaged on disk are forgotten, so the phone re-sends just those after a new init.
+            await store.DeleteChunksAsync(id, bad);
+            await store.SetFileAsync(id, "partial", null, null, "CHECKSUM_FAILED");
+            return (false, "CHECKSUM_FAILED");
+        }
+        var actual = Convert.ToHexString(whole.GetHashAndReset()).ToLowerInvariant();
+        var dest = Path.Combine(config.BackupRoot, f.DestinationPath);
+        if (!string.IsNullOrEmpty(f.Checksum) && !f.Checksum.Equals(actual, StringComparison.OrdinalIgnoreCase)) {
+            // The chunks match what was sent, so the source itself differs: a new init starts afresh.
+            await store.SetFileAsync(id, "failed", null, null, "CHECKSUM_FAILED");
+            await store.DeleteChunksAsync(id);
+            File.Delete(f.PartialPath!); File.Delete(dest + ".reserve");
+            return (false, "CHECKSUM_FAILED");
+        }
+        File.Move(f.PartialPath!, dest);
+        File.Delete(dest + ".reserve");
+        await store.SetFileAsync(id, "completed", actual, null, "");
+        return (true, null);
+    }
+}
+
+/// <summary>
+/// The notification-area icon that keeps the program reachable while its window is hidden.
+/// </summary>
+public sealed class TrayIcon : IDisposable {
+    readonly NotifyIcon _icon;
+    public TrayIcon(Action show, Action exit) {
+        var menu = new ContextMenuStrip();
+        menu.Items.Add("열기", null, (_, _) => show());
+        menu.Items.Add("종료", null, (_, _) => exit());
+        _icon = new NotifyIcon { Text = "Phone Backup", Icon = LoadIcon(), ContextMenuStrip = menu, Visible = true };
+        _icon.DoubleClick += (_, _) => show();
+    }
+    static System.Drawing.Icon LoadIcon() {
+        var path = Path.Combine(AppContext.BaseDirectory, "Assets", "app.ico");
+        // A missing or damaged icon file falls back to the system's application icon.
+        try { if (File.Exists(path)) return new System.Drawing.Icon(path); } catch { }
+        return System.Drawing.SystemIcons.Application;
+    }
+    public void Balloon(string title, string text) => _icon.ShowBalloonTip(5000, title, text, ToolTipIcon.Info);
+    public void Dispose() { _icon.Visible = false; _icon.ContextMenuStrip?.Dispose(); _icon.Dispose(); }
+}

@@ -33,4 +33,36 @@ public static class WebUploader
             "text/html; charset=utf-8"));
         app.MapGet("/", () => Results.Redirect("/web/"));
     }
+
+    /// <summary>
+    /// The page that the iPhone QR code opens over plain HTTP on Port+1: the CA fingerprint, the CA
+    /// certificate to install, and the link on to the HTTPS uploader with the same #n= nonce.
+    /// Plain HTTP serves this page and the certificate only.
+    /// </summary>
+    public static void UseSetupPage(this WebApplication app, ServerIdentity identity, int httpsPort)
+    {
+        app.Use(async (ctx, next) => {
+            if (!ctx.Request.IsHttps && !ctx.Request.Path.StartsWithSegments("/setup")) { ctx.Response.StatusCode = 404; return; }
+            await next();
+        });
+        // iOS offers to install a profile served with this content type.
+        app.MapGet("/setup/root-ca.cer", () => Results.File(identity.CertificateAuthority.RawData, "application/x-x509-ca-cert", "root-ca.cer"));
+        app.MapGet("/setup/", () => Results.Content($$"""
+            <!doctype html>
+            <html lang="ko"><head><meta charset="utf-8"><meta name="viewport" content="width=device-width, initial-scale=1">
+            <title>Phone Backup 연결 안내</title></head>
+            <body style="font-family: -apple-system, sans-serif; max-width: 36em; margin: 1.5em auto; padding: 0 1em">
+            <h1>Phone Backup 연결 안내</h1>
+            <p>PC 화면에 표시된 CA 지문과 같은지 확인하세요.</p>
+            <p><code id="fingerprint" style="word-break: break-all">{{identity.CaFingerprint}}</code></p>
+            <ol>
+            <li><a href="/setup/root-ca.cer">인증서 내려받기</a></li>
+            <li>설정 앱에서 내려받은 프로파일을 설치하세요.</li>
+            <li>설정 &gt; 일반 &gt; 정보 &gt; 인증서 신뢰 설정에서 이 인증서의 완전 신뢰를 켜세요.</li>
+            <li><a id="next" href="#">백업 페이지 열기</a></li>
+            </ol>
+            <script>document.getElementById('next').href = 'https://' + location.hostname + ':{{httpsPort}}/web/' + location.hash;</script>
+            </body></html>
+            """, "text/html; charset=utf-8"));
+    }
 }
