@@ -13,7 +13,12 @@ public static class Api
         var g = app.MapGroup("/api/v1");
         // The "deviceId" item is read with a null-forgiving cast, so these endpoints rely on it
         // having been set for the request before the handler runs.
-        g.MapPost("/control/status", (HttpContext x, ControlReport report, AppConfig c) => Results.Json(TransferControl.Report((string)x.Items["deviceId"]!, report, c.AutoSyncEnabled)));
+        g.MapPost("/control/status", (HttpContext x, ControlReport report, AppConfig c) =>
+        {
+            // The tuple's values go out under their names: System.Text.Json writes no tuple fields.
+            var (enabled, command) = TransferControl.Report((string)x.Items["deviceId"]!, report, c.AutoSyncEnabled);
+            return Results.Json(new { enabled, command });
+        });
         g.MapGet("/health", (AppConfig c) => Results.Json(new { status = "ok", protocolVersion = 1, deviceId = c.DeviceId, deviceName = c.DeviceName }));
         g.MapPost("/pair/request", async (PairRequestBody b, BackupStore s) =>
         {

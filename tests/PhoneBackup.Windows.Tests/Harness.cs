@@ -96,15 +96,17 @@ public sealed class Harness : IAsyncDisposable
     }
 
     /// <summary>Inits a file and sends the chunks named (all by default) in 4 MiB chunks; returns its id.</summary>
-    public static async Task<string> UploadAsync(HttpClient phone, string sessionId, byte[] data, string assetId, string name = "photo.jpg", string mediaType = "photo", int[]? only = null)
+    public static async Task<string> UploadAsync(HttpClient phone, string sessionId, byte[] data, string assetId, string name = "photo.jpg", string mediaType = "photo", int[]? only = null, string? checksum = null)
     {
         const int chunk = 4194304;
-        var id = (await Json(await InitAsync(phone, sessionId, Item(assetId, data.Length, name, mediaType)))).GetProperty("serverFileId").GetString()!;
+        var id = (await Json(await InitAsync(phone, sessionId, Item(assetId, data.Length, name, mediaType, checksum)))).GetProperty("serverFileId").GetString()!;
         for (var i = 0; i * chunk < data.Length; i++)
             if (only is null || only.Contains(i))
                 Assert.Equal(HttpStatusCode.OK, (await PutChunkAsync(phone, id, i, data[(i * chunk)..Math.Min(data.Length, (i + 1) * chunk)], (long)i * chunk)).StatusCode);
         return id;
     }
+
+    public static byte[] Bytes(int length, int seed = 1) { var b = new byte[length]; new Random(seed).NextBytes(b); return b; }
 
     public static Task<HttpResponseMessage> CompleteAsync(HttpClient phone, string fileId, string checksum = "") =>
         phone.PostAsJsonAsync($"files/{fileId}/complete", new { checksum });
