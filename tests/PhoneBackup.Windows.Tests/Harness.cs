@@ -80,8 +80,8 @@ public sealed class Harness : IAsyncDisposable
     public static async Task<string> SessionAsync(HttpClient phone, long totalBytes = 0, int files = 1) =>
         (await Json(await phone.PostAsJsonAsync("backup/session", new { clientSessionId = Guid.NewGuid().ToString(), totalFiles = files, totalBytes }))).GetProperty("sessionId").GetString()!;
 
-    public static object Item(string assetId, long size, string name = "photo.jpg", string mediaType = "photo", string? checksum = null) =>
-        new { assetId, fileName = name, relativePath = name, fileSize = size, mimeType = "image/jpeg", mediaType, createdAt = Created, checksum, platform = "android", resourceRole = "original" };
+    public static object Item(string assetId, long size, string name = "photo.jpg", string mediaType = "photo", string? checksum = null, DateTimeOffset? modifiedAt = null) =>
+        new { assetId, fileName = name, relativePath = name, fileSize = size, mimeType = "image/jpeg", mediaType, createdAt = Created, modifiedAt, checksum, platform = "android", resourceRole = "original" };
 
     public static Task<HttpResponseMessage> InitAsync(HttpClient phone, string sessionId, object item, int chunkSize = 4194304) =>
         phone.PostAsJsonAsync("files/init", new { sessionId, item, chunkSizeBytes = chunkSize });
