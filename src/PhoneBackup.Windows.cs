@@ -316,8 +316,8 @@ public sealed class FileVerifier(BackupStore store, AppConfig config) : Backgrou
                     whole.AppendData(buffer, 0, n); chunk.AppendData(buffer, 0, n);
                     done += n; _verified[id] = done;
                 }
-                if (recorded.TryGetValue(index, out var sha) && sha != Convert.ToHexString(chunk.GetHashAndReset()).ToLowerInvariant()) bad.Add(index);
-                else chunk.GetHashAndReset();
+                var hash = Convert.ToHexString(chunk.GetHashAndReset()).ToLowerInvariant();
+                if (recorded.TryGetValue(index, out var sha) && sha != hash) bad.Add(index);
             }
         } finally { ArrayPool<byte>.Shared.Return(buffer); _verified.TryRemove(id, out _); }
         if (bad.Count > 0) {

@@ -677,9 +677,10 @@ public sealed class MainWindow : Window
         try
         {
             var exe = Environment.ProcessPath ?? "";
-            // Both rules are limited to the private profile and to this executable. The UDP rule
-            // opens 5353 for discovery.
-            var tcp = $"netsh advfirewall firewall add rule name=\"Phone Backup\" dir=in action=allow protocol=TCP localport={_config.Port} profile=private program=\"{exe}\"";
+            // Both rules are limited to the private profile and to this executable. The TCP rule
+            // opens the HTTPS port and the iPhone setup page's port after it; the UDP rule opens
+            // 5353 for discovery.
+            var tcp = $"netsh advfirewall firewall add rule name=\"Phone Backup\" dir=in action=allow protocol=TCP localport={_config.Port},{_config.Port + 1} profile=private program=\"{exe}\"";
             var udp = $"netsh advfirewall firewall add rule name=\"Phone Backup (discovery)\" dir=in action=allow protocol=UDP localport=5353 profile=private program=\"{exe}\"";
             // "runas" raises the elevation prompt, and that requires UseShellExecute. If the
             // prompt is declined, Process.Start throws, which is handled by the catch below.

@@ -61,7 +61,7 @@ const sleep = ms => new Promise(resolve => setTimeout(resolve, ms));
 
 async function upload(sessionId, file, sent) {
   const init = (await api('POST', '/files/init', { sessionId, item: manifest(file), chunkSizeBytes: CHUNK })).data;
-  if (init.status === 'exists') return sent(file.size);
+  if (init.status === 'exists') { sent(file.size); return true; }
   const id = init.serverFileId, size = init.chunkSize, have = new Set(init.uploadedChunks);
   // A file already being verified needs no chunks, only the wait below.
   for (let n = 0; init.status !== 'verifying' && n < init.totalChunks; n++) {
@@ -80,6 +80,7 @@ async function upload(sessionId, file, sent) {
     done = await api('GET', `/files/${id}/status`);
   }
   if (done.data.status !== 'completed') throw new ApiError(422, done.data.failureReason || 'CHUNK_UPLOAD_FAILED');
+  return false;
 }
 
 function showError(e) {
@@ -92,7 +93,7 @@ function showError(e) {
 async function backup() {
   const files = Array.from($('files').files);
   const total = files.reduce((sum, f) => sum + f.size, 0);
-  let bytes = 0, failed = 0, lastError = '';
+  let bytes = 0, failed = 0, existing = 0, lastError = '';
   $('start').disabled = true;
   $('result').textContent = '';
   try {
@@ -100,14 +101,14 @@ async function backup() {
     for (const [i, file] of files.entries()) {
       const show = () => { $('progress').textContent = `${i + 1} / ${files.length}개 · ${file.name} · ${(bytes / 1048576).toFixed(1)} / ${(total / 1048576).toFixed(1)} MB 전송`; };
       show();
-      try { await upload(sessionId, file, n => { bytes += n; show(); }); }
+      try { if (await upload(sessionId, file, n => { bytes += n; show(); })) existing++; }
       catch (e) {
         if (e.status === 401) throw e;
         failed++; lastError = e.code || e.message;
       }
     }
     const m = (await api('POST', `/backup/session/${sessionId}/complete`, { failedCount: failed })).data.manifest;
-    $('result').textContent = `백업 완료: ${m.succeeded}개 저장, 실패 ${m.failed}개` + (lastError ? ` (마지막 오류: ${lastError})` : '');
+    $('result').textContent = `백업 완료: ${m.succeeded}개 저장, 이미 있음 ${existing}개, 실패 ${m.failed}개` + (lastError ? ` (마지막 오류: ${lastError})` : '');
   } catch (e) { showError(e); }
   $('start').disabled = $('files').files.length === 0;
 }
