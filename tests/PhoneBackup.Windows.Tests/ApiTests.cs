@@ -9,9 +9,6 @@ namespace PhoneBackup.Windows.Tests;
 /// <summary>The phone API's jobs through the server that the start builds, and the rules under them.</summary>
 public sealed class ApiTests
 {
-    static async Task<HttpResponseMessage> RequestPair(HttpClient c, string nonce, string clientId = "phone-1") =>
-        await c.PostAsJsonAsync("pair/request", new { pairingNonce = nonce, clientDeviceId = clientId, clientName = "Galaxy", platform = "android" });
-
     [Fact]
     public async Task Pairing_gives_a_token_once_per_nonce()
     {
@@ -21,13 +18,13 @@ public sealed class ApiTests
         using var phone = h.Client(old);
         Assert.Equal(HttpStatusCode.OK, (await phone.GetAsync("device")).StatusCode);
         var used = await h.Store.CreateNonceAsync();
-        var id = (await Json(await RequestPair(c, used))).GetProperty("pairingSessionId").GetString();
+        var id = (await Json(await RequestPairAsync(c, used))).GetProperty("pairingSessionId").GetString();
         // Re-pairing the same phone replaces its token.
         await c.PostAsJsonAsync("pair/confirm", new { pairRequestId = id, pairingNonce = used });
         await AssertError(await phone.GetAsync("device"), HttpStatusCode.Unauthorized, "AUTH_FAILED");
-        await AssertError(await RequestPair(c, used), HttpStatusCode.BadRequest, "PAIRING_INVALID");
+        await AssertError(await RequestPairAsync(c, used), HttpStatusCode.BadRequest, "PAIRING_INVALID");
         await AssertError(await c.PostAsJsonAsync("pair/confirm", new { pairRequestId = id, pairingNonce = used }), HttpStatusCode.BadRequest, "PAIRING_INVALID");
-        await AssertError(await RequestPair(c, "unknown"), HttpStatusCode.Gone, "PAIRING_EXPIRED");
+        await AssertError(await RequestPairAsync(c, "unknown"), HttpStatusCode.Gone, "PAIRING_EXPIRED");
     }
 
     [Fact]

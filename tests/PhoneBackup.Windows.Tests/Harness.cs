@@ -68,10 +68,13 @@ public sealed class Harness : IAsyncDisposable
     {
         using var c = Client();
         var nonce = await Store.CreateNonceAsync();
-        var request = await Json(await c.PostAsJsonAsync("pair/request", new { pairingNonce = nonce, clientDeviceId = clientId, clientName = name, platform = "android" }));
+        var request = await Json(await RequestPairAsync(c, nonce, clientId, name));
         var confirm = await Json(await c.PostAsJsonAsync("pair/confirm", new { pairRequestId = request.GetProperty("pairingSessionId").GetString(), pairingNonce = nonce }));
         return confirm.GetProperty("deviceToken").GetString()!;
     }
+
+    public static Task<HttpResponseMessage> RequestPairAsync(HttpClient c, string nonce, string clientId = "phone-1", string name = "Galaxy") =>
+        c.PostAsJsonAsync("pair/request", new { pairingNonce = nonce, clientDeviceId = clientId, clientName = name, platform = "android" });
 
     public async Task<HttpClient> PhoneAsync(string name = "Galaxy") => Client(await PairTokenAsync(Guid.NewGuid().ToString(), name));
 
