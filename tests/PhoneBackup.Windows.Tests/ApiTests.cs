@@ -113,7 +113,7 @@ public sealed class ApiTests
         Assert.Equal("new", fresh.GetProperty("status").GetString());
         Assert.Equal("SOURCE_CHANGED", (await h.Store.GetFileAsync(id))!.FailureReason);
         // The old upload's name was freed, so the new one takes it again.
-        Assert.Equal(["photo.jpg.partial", "photo.jpg.reserve"], Directory.GetFiles(Path.Combine(h.Config.BackupRoot, DateTime.Now.ToString("yyyy-MM-dd"))).Select(Path.GetFileName).Order());
+        Assert.Equal(["photo.jpg.partial", "photo.jpg.reserve"], Directory.GetFiles(Path.Combine(h.Config.BackupRoot, Today)).Select(Path.GetFileName).Order());
     }
 
     [Fact]

@@ -14,6 +14,8 @@ namespace PhoneBackup.Windows.Tests;
 public sealed class Harness : IAsyncDisposable
 {
     public static readonly DateTimeOffset Created = new(2026, 1, 2, 3, 4, 5, TimeSpan.Zero);
+    /// <summary>The dated folder that a session started now writes into.</summary>
+    public static string Today => DateTime.Now.ToString("yyyy-MM-dd");
     public readonly string Dir = Directory.CreateTempSubdirectory("pb-test").FullName;
     public AppConfig Config = null!;
     public BackupStore Store = null!;

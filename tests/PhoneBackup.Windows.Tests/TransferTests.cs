@@ -9,8 +9,6 @@ namespace PhoneBackup.Windows.Tests;
 /// <summary>Completion and verification (FileVerifier), live progress (TransferEvents) and control.</summary>
 public sealed class TransferTests
 {
-    static string Today => DateTime.Now.ToString("yyyy-MM-dd");
-
     [Fact]
     public async Task Uploaded_file_ends_in_the_dated_folder()
     {
