@@ -220,8 +220,9 @@ public static class Program {
         using var discovery = StartDiscovery(config);
         var app = new System.Windows.Application();
         app.Run(new UI.MainWindow(store, config, settingsPath, firstRun, dataDir, identity, args.Contains("--minimized"), single));
-        // The window has really closed (tray "종료"): the phones lose this PC.
-        server.StopAsync().GetAwaiter().GetResult();
+        // The window has really closed (tray "종료"): the phones lose this PC. The tray's Windows
+        // Forms context is current again here and its loop no longer runs, so the stop runs off it.
+        Task.Run(() => server.StopAsync()).GetAwaiter().GetResult();
     }
 
     /// <summary>
@@ -282,7 +283,7 @@ public sealed class TransferEvents {
 /// PutChunk recorded, and the whole file against the expected checksum. Complete verifies small
 /// files inline; larger ones are queued here and verified in the background.
 /// </summary>
-public sealed class FileVerifier(BackupStore store, AppConfig config) : BackgroundService {
+public sealed class FileVerifier(BackupStore store) : BackgroundService {
     readonly Channel<string> _queue = Channel.CreateUnbounded<string>();
     readonly ConcurrentDictionary<string, long> _verified = new();
     public void Enqueue(string id) => _queue.Writer.TryWrite(id);
@@ -327,7 +328,8 @@ public sealed class FileVerifier(BackupStore store, AppConfig config) : Backgrou
             return (false, "CHECKSUM_FAILED");
         }
         var actual = Convert.ToHexString(whole.GetHashAndReset()).ToLowerInvariant();
-        var dest = Path.Combine(config.BackupRoot, f.DestinationPath);
+        // The name that Init reserved beside the partial file, even if BackupRoot has changed since.
+        var dest = f.PartialPath![..^".partial".Length];
         if (!string.IsNullOrEmpty(f.Checksum) && !f.Checksum.Equals(actual, StringComparison.OrdinalIgnoreCase)) {
             // The chunks match what was sent, so the source itself differs: a new init starts afresh.
             await store.SetFileAsync(id, "failed", null, null, "CHECKSUM_FAILED");

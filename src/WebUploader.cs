@@ -53,7 +53,7 @@ public static class WebUploader
             <title>Phone Backup 연결 안내</title></head>
             <body style="font-family: -apple-system, sans-serif; max-width: 36em; margin: 1.5em auto; padding: 0 1em">
             <h1>Phone Backup 연결 안내</h1>
-            <p>PC 화면에 표시된 CA 지문과 같은지 확인하세요.</p>
+            <p>프로파일을 설치할 때 설정 앱의 인증서 세부 정보에 보이는 SHA-256 지문이 아래 지문과 같은지 확인하세요. 대소문자와 띄어쓰기는 달라도 됩니다.</p>
             <p><code id="fingerprint" style="word-break: break-all">{{identity.CaFingerprint}}</code></p>
             <ol>
             <li><a href="/setup/root-ca.cer">인증서 내려받기</a></li>

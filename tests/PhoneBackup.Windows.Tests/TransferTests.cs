@@ -62,6 +62,22 @@ public sealed class TransferTests
     }
 
     [Fact]
+    public async Task Upload_lands_where_init_reserved_it_after_the_folder_changes()
+    {
+        await using var h = await StartAsync();
+        using var phone = await h.PhoneAsync();
+        var data = Bytes(5_000_000);
+        var id = await UploadAsync(phone, await SessionAsync(phone, data.Length), data, "a1", only: [0]);
+        var reserved = Path.Combine(h.Config.BackupRoot, Today, "photo.jpg");
+        h.Config.BackupRoot = Path.Combine(h.Dir, "moved");
+        Assert.Equal(HttpStatusCode.OK, (await PutChunkAsync(phone, id, 1, data[4194304..], 4194304)).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await CompleteAsync(phone, id)).StatusCode);
+        Assert.Equal("completed", (await h.Store.GetFileAsync(id))!.Status);
+        Assert.Equal(data, File.ReadAllBytes(reserved));
+        Assert.Equal(["photo.jpg"], Directory.GetFiles(Path.GetDirectoryName(reserved)!).Select(Path.GetFileName));
+    }
+
+    [Fact]
     public async Task File_left_verifying_is_completed_after_a_new_start()
     {
         await using var h = await StartAsync();
