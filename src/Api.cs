@@ -99,7 +99,7 @@ public static class Api
         var invalid = Path.GetInvalidFileNameChars().Concat("<>:\"/\\|?*").ToHashSet();
         // Invalid and control characters become "_", then trailing dots and spaces are trimmed
         // because Windows drops them from file names.
-        var safe = new string(name.Select(ch => invalid.Contains(ch) || char.IsControl(ch) ? '_' : ch).ToArray()).Trim().TrimEnd('.');
+        var safe = new string(name.Select(ch => invalid.Contains(ch) || char.IsControl(ch) ? '_' : ch).ToArray()).Trim().TrimEnd('.', ' ');
         // Names that end up empty or are "." or ".." fall back to "unnamed".
         return string.IsNullOrWhiteSpace(safe) || safe is "." or ".." ? "unnamed" : safe;
     }
@@ -114,10 +114,10 @@ public static class Api
             // A name is also taken if an upload to it is still in progress as a ".partial" file.
             if (File.Exists(candidate) || File.Exists(candidate + ".partial")) continue;
             // CreateNew fails when the ".reserve" marker already exists, so two concurrent uploads
-            // cannot claim the same name; on failure the loop moves to the next suffix, e.g.
-            // "a.jpg", "a_1.jpg", "a_2.jpg".
+            // cannot claim the same name; then the loop moves to the next suffix, e.g. "a.jpg",
+            // "a_1.jpg", "a_2.jpg". Any other failure (a missing folder, a full disk) is thrown.
             try { using (new FileStream(candidate + ".reserve", FileMode.CreateNew, FileAccess.Write, FileShare.None)) return candidate; }
-            catch (IOException) { }
+            catch (IOException) when (File.Exists(candidate + ".reserve")) { }
         }
     }
 

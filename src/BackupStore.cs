@@ -106,8 +106,10 @@ public sealed class BackupStore(string path)
         // The request is refused if it would leave less than 1% of free space. For example, with
         // free = 1,000,000 the limit is 990,000 bytes. This check only runs for new sessions,
         // because a resumed session has already returned above.
+        // A concurrent start with the same client id that inserts first (SQLITE_CONSTRAINT_UNIQUE)
+        // is resumed the same way.
         if (b.TotalBytes > free - free / 100) throw new ApiException(409, "DISK_FULL"); var sessionId = Guid.NewGuid().ToString(); cmd = c.CreateCommand(); cmd.CommandText = "INSERT INTO Sessions(id,deviceId,clientId,started,status,fileCount,totalBytes) VALUES($i,$d,$c,$s,'active',$f,$b)";
-        cmd.Parameters.AddWithValue("$i", sessionId); cmd.Parameters.AddWithValue("$d", device); cmd.Parameters.AddWithValue("$c", b.ClientSessionId); cmd.Parameters.AddWithValue("$s", DateTimeOffset.UtcNow.ToString("O")); cmd.Parameters.AddWithValue("$f", b.TotalFiles); cmd.Parameters.AddWithValue("$b", b.TotalBytes); await cmd.ExecuteNonQueryAsync(); return (sessionId, false);
+        cmd.Parameters.AddWithValue("$i", sessionId); cmd.Parameters.AddWithValue("$d", device); cmd.Parameters.AddWithValue("$c", b.ClientSessionId); cmd.Parameters.AddWithValue("$s", DateTimeOffset.UtcNow.ToString("O")); cmd.Parameters.AddWithValue("$f", b.TotalFiles); cmd.Parameters.AddWithValue("$b", b.TotalBytes); try { await cmd.ExecuteNonQueryAsync(); } catch (SqliteException e) when (e.SqliteExtendedErrorCode == 2067) { return await StartSessionAsync(device, b, free); } return (sessionId, false);
     }
     public async Task<DateTimeOffset> SessionStartedAtAsync(string id, string device)
     {

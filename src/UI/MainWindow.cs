@@ -34,6 +34,7 @@ public sealed class MainWindow : Window
     private TextBlock? _qrUrl;
     private int _lastDeviceCount = -1;
     private bool _ticking;
+    private bool _qrForced;
     private int _devicesPage;
     private int _historyPage;
 
@@ -327,7 +328,8 @@ public sealed class MainWindow : Window
     {
         // Ticks are fired by a DispatcherTimer on the UI thread, so this plain flag is enough to
         // drop a tick while the previous one is still awaiting the store. A forced QR refresh that
-        // arrives during a running tick is dropped the same way and waits for the next due time.
+        // arrives during a running tick is kept in _qrForced and rendered by that tick or the next.
+        _qrForced |= forceQr;
         if (_ticking) return; // do not let ticks pile up behind a slow disk read
         _ticking = true;
         try
@@ -346,13 +348,13 @@ public sealed class MainWindow : Window
         var devices = await _store.ListDevicesAsync();
         // A fresh code every four minutes, and one as soon as the connected-device count
         // changes, so pairing shows up within a second instead of on the next periodic refresh.
-        var qrDue = forceQr || DateTime.UtcNow - _qrCreated > TimeSpan.FromMinutes(4);
+        var qrDue = _qrForced || DateTime.UtcNow - _qrCreated > TimeSpan.FromMinutes(4);
         // _lastDeviceCount starts at -1, so the first tick only records the count and never counts
         // as a change. Pairing or revoking a phone later regenerates the code within about a
         // second.
         bool countChanged = _lastDeviceCount >= 0 && devices.Count != _lastDeviceCount;
         _lastDeviceCount = devices.Count;
-        if (qrDue || countChanged) await RenderQrAsync();
+        if (qrDue || countChanged) { _qrForced = false; await RenderQrAsync(); }
         _phones.Text = devices.Count == 0 ? "없음" : $"{devices.Count}대 ({string.Join(", ", devices.Select(d => d.Name))})";
         try
         {
@@ -577,6 +579,7 @@ public sealed class MainWindow : Window
         folderPanel.Children.Add(name);
         async System.Threading.Tasks.Task Apply()
         {
+            var (oldRoot, oldName) = (_config.BackupRoot, _config.DeviceName);
             try
             {
                 // The folder and name are refused while a transfer is running, so a session
@@ -594,7 +597,8 @@ public sealed class MainWindow : Window
                 msg.Foreground = Muted;
                 msg.Text = "저장했습니다. 이미 백업된 파일은 이전 폴더에 그대로 있습니다.";
             }
-            catch (Exception ex) { msg.Foreground = Danger; msg.Text = "저장하지 못했습니다: " + ex.Message; }
+            // Nothing was saved, so the server goes on with the old folder and name.
+            catch (Exception ex) { (_config.BackupRoot, _config.DeviceName) = (oldRoot, oldName); msg.Foreground = Danger; msg.Text = "저장하지 못했습니다: " + ex.Message; }
         }
         folderPanel.Children.Add(Btn("저장", async () => await Apply(), true));
         folderPanel.Children.Add(msg);
@@ -686,7 +690,7 @@ public sealed class MainWindow : Window
             // prompt is declined, Process.Start throws, which is handled by the catch below.
             var psi = new ProcessStartInfo("cmd.exe", $"/c {tcp} && {udp}")
             { Verb = "runas", UseShellExecute = true, WindowStyle = ProcessWindowStyle.Hidden };
-            var proc = Process.Start(psi);
+            using var proc = Process.Start(psi);
             // This waits at most 15 seconds on the UI thread. If the process has not exited by
             // then, reading ExitCode throws and the catch reports a failure.
             proc?.WaitForExit(15000);

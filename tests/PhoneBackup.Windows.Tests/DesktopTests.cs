@@ -25,7 +25,7 @@ public sealed class DesktopTests
     }
 
     [Fact]
-    public void Names_are_made_safe_unique_and_kept_inside_the_backup_folder()
+    public async Task Names_are_made_safe_unique_and_kept_inside_the_backup_folder()
     {
         Assert.Equal("a_b_c_.jpg", Api.SafeName("a<b>c?.jpg"));
         Assert.Equal("unnamed", Api.SafeName(".."));
@@ -39,6 +39,8 @@ public sealed class DesktopTests
             Assert.Equal(Path.Combine(dir, "b_1.jpg"), Api.ReserveName(dir, "b.jpg"));
             // A reserved name is taken until its upload ends.
             Assert.Equal(Path.Combine(dir, "b_2.jpg"), Api.ReserveName(dir, "b.jpg"));
+            // A folder that can't take the marker fails at once instead of trying suffixes forever.
+            await Assert.ThrowsAsync<DirectoryNotFoundException>(() => Task.Run(() => Api.ReserveName(Path.Combine(dir, "gone"), "c.jpg")).WaitAsync(TimeSpan.FromSeconds(5)));
             Api.EnsureInside(dir, Path.Combine(dir, "2026-01-02"));
             Assert.Equal(400, Assert.Throws<ApiException>(() => Api.EnsureInside(dir, Path.Combine(dir, "..", "elsewhere"))).Status);
             Assert.Throws<ApiException>(() => Api.EnsureInside(dir, dir + "2"));
