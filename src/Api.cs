@@ -38,7 +38,7 @@ public static class Api
         {
             var device = (string)x.Items["deviceId"]!;
             var result = await s.StartSessionAsync(device, b, FreeBytes(c.BackupRoot));
-            return Results.Json(new { sessionId = result.Item1, uncertain = result.Item2 });
+            return Results.Json(new { sessionId = result.Id, uncertain = result.Resumed });
         });
         g.MapPost("/files/check", async (HttpContext x, JsonElement body, BackupStore s) =>
         {

@@ -6,15 +6,14 @@ namespace PhoneBackup.Windows;
 
 public sealed class BackupStore(string path)
 {
-    string dbPath = path;
     /// <summary>
     /// ReadWriteCreate creates the database file on first open, and the shared cache lets
     /// connections in this process share one cache.
     /// </summary>
-    string Cs => new SqliteConnectionStringBuilder { DataSource = dbPath, Mode = SqliteOpenMode.ReadWriteCreate, Cache = SqliteCacheMode.Shared }.ToString();
+    string ConnectionString => new SqliteConnectionStringBuilder { DataSource = path, Mode = SqliteOpenMode.ReadWriteCreate, Cache = SqliteCacheMode.Shared }.ToString();
     async Task<SqliteConnection> OpenAsync()
     {
-        var c = new SqliteConnection(Cs);
+        var c = new SqliteConnection(ConnectionString);
         await c.OpenAsync();
         await using var pragma = c.CreateCommand();
         pragma.CommandText = "PRAGMA synchronous=NORMAL; PRAGMA busy_timeout=5000;";
@@ -55,7 +54,7 @@ public sealed class BackupStore(string path)
         // request and the nonce expiry are checked below.
         var q = c.CreateCommand(); q.Transaction = tx; q.CommandText = "SELECT p.clientId,p.expires,p.nonce,n.expires,n.used FROM PairRequests p JOIN PairingNonces n ON n.nonce=p.nonce WHERE p.id=$id AND p.nonce=$nonce"; q.Parameters.AddWithValue("$id", b.PairRequestId); q.Parameters.AddWithValue("$nonce", b.PairingNonce);
         await using var r = await q.ExecuteReaderAsync();
-        if (!await r.ReadAsync()) throw new ApiException(400, "PAIRING_INVALID"); var did = r.GetString(0); var reqExp = DateTimeOffset.Parse(r.GetString(1)); var nonceExp = DateTimeOffset.Parse(r.GetString(3)); var used = r.GetInt32(4);
+        if (!await r.ReadAsync()) throw new ApiException(400, "PAIRING_INVALID"); var deviceId = r.GetString(0); var reqExp = DateTimeOffset.Parse(r.GetString(1)); var nonceExp = DateTimeOffset.Parse(r.GetString(3)); var used = r.GetInt32(4);
         // The reader is disposed before the next command runs on this connection. A used nonce is
         // reported as 400 and an expired one as 410.
         await r.DisposeAsync(); if (used != 0) throw new ApiException(400, "PAIRING_INVALID"); if (reqExp < DateTimeOffset.UtcNow || nonceExp < DateTimeOffset.UtcNow) throw new ApiException(410, "PAIRING_EXPIRED");
@@ -68,7 +67,7 @@ public sealed class BackupStore(string path)
         q = c.CreateCommand(); q.Transaction = tx; q.CommandText = "UPDATE PairingNonces SET used=1 WHERE nonce=$n AND used=0; INSERT INTO Devices VALUES($d,$name,$h) ON CONFLICT(id) DO UPDATE SET name=$name,tokenHash=$h";
         // The device name comes from the pair request's clientName and falls back to "Phone" when
         // no name is found.
-        q.Parameters.AddWithValue("$n", b.PairingNonce); q.Parameters.AddWithValue("$d", did); q.Parameters.AddWithValue("$name", await ClientNameAsync(b.PairRequestId) ?? "Phone"); q.Parameters.AddWithValue("$h", hash); await q.ExecuteNonQueryAsync(); await tx.CommitAsync(); return token;
+        q.Parameters.AddWithValue("$n", b.PairingNonce); q.Parameters.AddWithValue("$d", deviceId); q.Parameters.AddWithValue("$name", await ClientNameAsync(b.PairRequestId) ?? "Phone"); q.Parameters.AddWithValue("$h", hash); await q.ExecuteNonQueryAsync(); await tx.CommitAsync(); return token;
     }
     async Task<string?> ClientNameAsync(string requestId)
     {

@@ -550,7 +550,7 @@ public sealed class MainWindow : Window
         root.Children.Add(title);
         root.Children.Add(new Border { Height = 16, Width = 810 });
 
-        void Cardful(UIElement child)
+        void AddCard(UIElement child)
         {
             var c = Card(child, 20);
             c.Width = 395;
@@ -602,7 +602,7 @@ public sealed class MainWindow : Window
         }
         folderPanel.Children.Add(Btn("저장", async () => await Apply(), true));
         folderPanel.Children.Add(msg);
-        Cardful(folderPanel);
+        AddCard(folderPanel);
 
         var sync = new StackPanel();
         sync.Children.Add(Text("Android 자동 동기화", 14, FontWeights.SemiBold));
@@ -636,7 +636,7 @@ public sealed class MainWindow : Window
         };
         sync.Children.Add(allowSync);
         sync.Children.Add(syncMessage);
-        Cardful(sync);
+        AddCard(sync);
 
         var run = new StackPanel();
         run.Children.Add(Text("실행", 13, FontWeights.SemiBold));
@@ -651,7 +651,7 @@ public sealed class MainWindow : Window
         autoStart.Unchecked += (_, _) => { try { AutoStart.Set(false, Environment.ProcessPath ?? ""); } catch { autoStart.IsChecked = AutoStart.IsEnabled; } };
         run.Children.Add(autoStart);
         run.Children.Add(Text("창을 닫아도 프로그램은 트레이에서 계속 실행되어 스마트폰이 백업할 수 있습니다. 완전히 끄려면 트레이 아이콘의 '종료'를 사용하세요.", 12, brush: Muted, wrap: true));
-        Cardful(run);
+        AddCard(run);
 
         var help = new StackPanel();
         help.Children.Add(Text("도움말", 13, FontWeights.SemiBold));
@@ -672,7 +672,7 @@ public sealed class MainWindow : Window
             new ProcessStartInfo("explorer.exe", $"\"{_dataDir}\"") { UseShellExecute = true })));
         help.Children.Add(helpRow);
         help.Children.Add(fwStatus);
-        Cardful(help);
+        AddCard(help);
         return root;
     }
 

@@ -21,13 +21,13 @@ public static class TransferControl
         lock (Gate) {
             Clients.TryGetValue(device, out var previous);
             // A command queued for an earlier run is discarded when the phone reports a new RunId.
-            var stale = previous?.RunId == report.RunId
+            var queued = previous?.RunId == report.RunId
                 ? previous.Command
                 : null;
             // Replacing the entry drops any queued command, so each command is handed out at most
             // once, and only to the run it was queued for.
             Clients[device] = new(report.RunId, report.Syncing, DateTime.UtcNow);
-            return (enabled, stale);
+            return (enabled, queued);
         }
     }
 
