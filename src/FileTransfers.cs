@@ -41,7 +41,7 @@ public static class FileTransfers
             var stored = partial.Status == "verifying" ? [] : await s.ChunksAsync(partial.Id);
             return Results.Json(new { serverFileId = partial.Id, status = partial.Status, chunkSize = partial.ChunkSize, totalChunks = TotalChunks(partial.FileSize, partial.ChunkSize), uploadedChunks = stored });
         }
-        // 원본이 바뀌었거나 부분 파일이 사라졌으면 조각을 이어 붙이지 않고 처음부터 다시 받는다 (스펙 §12, §15)
+        // 원본이 바뀌었거나 부분 파일이 사라졌으면 조각을 이어 붙이지 않고 처음부터 다시 받는다
         if (partial is not null)
         {
             // Deletion failures are ignored because the row is marked failed below regardless.

@@ -2,7 +2,7 @@ using System.Diagnostics;
 
 namespace PhoneBackup.Windows;
 
-// 방화벽 규칙 존재 확인(스펙 §2.1): netsh로 규칙 유무만 보고, UAC 상승 없이 파악한다.
+// 방화벽 규칙 존재 확인: netsh로 규칙 유무만 보고, UAC 상승 없이 파악한다.
 public static class FirewallStatus
 {
     public sealed record Result(bool Transfer, bool Discovery)

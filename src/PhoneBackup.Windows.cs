@@ -78,7 +78,7 @@ public sealed class ServerIdentity {
             var serial = RandomNumberGenerator.GetBytes(16);
             // Server certificates last 365 days but never outlive the CA.
             var serverUntil = DateTimeOffset.UtcNow.AddDays(365);
-            var caUntil = (DateTimeOffset)ca.NotAfter.ToUniversalTime();
+            var caUntil = ca.NotAfter.ToUniversalTime();
             if (serverUntil > caUntil) serverUntil = caUntil;
             // Validity starts five minutes back to tolerate small clock differences.
             using var issued = request.Create(ca, DateTimeOffset.UtcNow.AddMinutes(-5), serverUntil, serial);
@@ -93,8 +93,7 @@ public sealed class ServerIdentity {
             // start sees a mismatch and reissues.
             File.WriteAllText(sanPath, sanSignature);
         }
-        var publicCa = ca.Export(X509ContentType.Cert);
-        File.WriteAllBytes(Path.Combine(root, "root-ca.cer"), publicCa);
+        File.WriteAllBytes(Path.Combine(root, "root-ca.cer"), ca.Export(X509ContentType.Cert));
         File.WriteAllText(Path.Combine(root, "root-ca.crt"), ca.ExportCertificatePem(), Encoding.ASCII);
         return new ServerIdentity { Certificate = server, CertificateAuthority = ca, Fingerprint = Convert.ToHexString(SHA256.HashData(server.RawData)).ToLowerInvariant(), CaFingerprint = Convert.ToHexString(SHA256.HashData(ca.RawData)).ToLowerInvariant() };
     }

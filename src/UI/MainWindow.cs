@@ -193,8 +193,7 @@ public sealed class MainWindow : Window
                 Foreground = selected ? Accent : Brushes.Black,
                 FontWeight = selected ? FontWeights.SemiBold : FontWeights.Normal,
             };
-            string target = id;
-            b.Click += (_, _) => ShowShell(target);
+            b.Click += (_, _) => ShowShell(id);
             nav.Children.Add(b);
         }
         Grid.SetColumn(nav, 0);
@@ -389,10 +388,9 @@ public sealed class MainWindow : Window
         }
 
         var sessions = await _store.RecentSessionsAsync(1);
-        var recentText = sessions.FirstOrDefault() is { } s
+        _recent!.Text = sessions.FirstOrDefault() is { } s
             ? $"{s.DeviceName} · {s.Started.ToLocalTime():MM-dd HH:mm} · {s.Succeeded}개 완료 ({Bytes(s.Bytes)})"
             : "아직 없음";
-        _recent!.Text = recentText;
         }
         catch (Exception)
         {
@@ -577,7 +575,7 @@ public sealed class MainWindow : Window
         folderPanel.Children.Add(Text("PC 표시 이름", 13, FontWeights.SemiBold));
         name.Margin = new Thickness(0, 6, 0, 14);
         folderPanel.Children.Add(name);
-        async System.Threading.Tasks.Task Apply()
+        async Task Apply()
         {
             var (oldRoot, oldName) = (_config.BackupRoot, _config.DeviceName);
             try
